@@ -44,9 +44,9 @@ namespace StoreManager
               if (saveFileDialog1.ShowDialog() == DialogResult.OK)
               {
                 filePath = @saveFileDialog1.FileName;
+                messageTipBox = new MessageTipBox("正在新建首营中...请稍等");
                 CreateBatchProcess = new Thread(ExcelOp);
                 CreateBatchProcess.Start();
-                messageTipBox = new MessageTipBox("正在新建首营中...请稍等");
               }
         }
 

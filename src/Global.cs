@@ -19,7 +19,7 @@ namespace StoreManager
         private static string db = "POS_Ypgl_V8";
         private static string pw = "";
 
-        private static Main main = null;
+        private static MainNew main = null;
         private static MainNew Newmain = null;
 
 
@@ -130,11 +130,11 @@ namespace StoreManager
         {
             return BDDbName;
         }
-        public static void setMain(Main newMain)
+        public static void setMain(MainNew newMain)
         {
             Global.main = newMain;
         }
-        public static Main getMain()
+        public static MainNew getMain()
         {
             return main;
         }

@@ -830,7 +830,8 @@ namespace  StoreManager
                             string wstrConnection = "server={0};port={1};database={2};user id={3}; password={4};CharSet=utf8; ";
                             object[] param = new object[] { 
                                 !string.IsNullOrEmpty(getDefaultDBParam()["host"].ToString()) ? getDefaultDBParam()["host"].ToString().Split(',')[0] : "127.0.0.1",
-                                getDefaultDBParam()["host"].ToString().Contains(",")?"3306": getDefaultDBParam()["port"].ToString().Split(',')[1],
+                                getDefaultDBParam()["host"].ToString().Contains(",") ? getDefaultDBParam()["host"].ToString().Split(',')[1] : "3306",
+                                "mysql",
                                 string.IsNullOrEmpty(getDefaultDBParam()["user"].ToString()) ? "mysql" : getDefaultDBParam()["user"].ToString(),
                                 string.IsNullOrEmpty(getDefaultDBParam()["pw"].ToString()) ? "" : getDefaultDBParam()["pw"].ToString()
                             
@@ -1496,6 +1497,14 @@ namespace  StoreManager
 
             return priceChanged;
         }
+        /// <summary>
+        /// 修改药品资料
+        /// </summary>
+        public virtual bool proModifyDrugInfo(string msgId, ref JObject requstObj, Log debugLog)
+        {
+            return true;
+        }
+
         /// <summary>
         /// 新建自编码的工具函数 专用于业务处理期间 
         /// 请不要再其他地方调用

@@ -1,4 +1,3 @@
-using StoreManager.Http;
 using System;
 using System.Diagnostics;
 using System.IO;

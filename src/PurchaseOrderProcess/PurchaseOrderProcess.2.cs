@@ -14,6 +14,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessforbzl : PurchaseOrderProcessBase
     {
+        private string sLog = "";
         bool isZeroBill(string sqlStr)
         {
             bool isZero = false;

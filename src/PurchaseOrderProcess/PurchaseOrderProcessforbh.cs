@@ -5,7 +5,6 @@ using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using StoreManager.request;
 
 namespace StoreManager.PurchaseOrderProcess
 {

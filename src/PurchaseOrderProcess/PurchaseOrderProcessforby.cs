@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Linq;
 using System.Windows.Forms;
 using System.Management;
-using StoreManager.ClassRequest.dataRequest;
 
 namespace StoreManager.PurchaseOrderProcess
 {

@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.OracleClient;
-using System.Data.SqlServerCe;
-using System.Data.SQLite;
 using MySql.Data.MySqlClient;
 
 
@@ -16,6 +14,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessforcygsp :PurchaseOrderProcessBase
     {
+        private string str = "";
 
         protected override string GetSqlforNewDrugCode()
         {

@@ -8,9 +8,6 @@ using System.Security.Cryptography;
 using System.Data.OleDb;
 using MySql.Data.MySqlClient;
 using System.Data.OracleClient;
-using StoreManager.ConfigJsonReader;
-using StoreManager.Mylib;
-using StoreManager.StoreClientSDK;
 using StoreManager.PurchaseOrderProcess;
 
 namespace StoreManager.PurchaseOrderProcess

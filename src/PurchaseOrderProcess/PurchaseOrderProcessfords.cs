@@ -11,6 +11,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessfords : PurchaseOrderProcessBase
     {
+        private string strForSerialOrder = "";
 
         public override void BeforePchPlan(System.Data.IDbConnection sqlConn, System.Data.IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
         {

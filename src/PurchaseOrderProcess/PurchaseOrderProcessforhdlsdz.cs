@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using System.Data;
-using StoreManager.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

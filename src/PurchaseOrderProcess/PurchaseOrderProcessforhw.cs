@@ -5,7 +5,6 @@ using System.Collections;
 using System.Data;
 using System.Data.Odbc;
 using System.Data.SqlClient;
-using System.Data.SqlServerCe;
 
 namespace StoreManager.PurchaseOrderProcess
 {

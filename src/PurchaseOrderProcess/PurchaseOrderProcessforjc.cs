@@ -3,7 +3,6 @@ using System.Data;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using StoreManager.SellOutOrder;
 using System.Data.SqlClient;
 
 namespace StoreManager.PurchaseOrderProcess

@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using System.Data.SqlClient;
 
-using StoreManager.Utility;
 
 namespace StoreManager.PurchaseOrderProcess
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using StoreManager.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -7,6 +7,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessformpsql : PurchaseOrderProcessBase
     {
+        private string logMessage = "";
         protected override string GetSqlforNewDrugCode()
         {
             return SysConfigRequest.Instance.SqlStrForNewDrugCode;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using StoreManager.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

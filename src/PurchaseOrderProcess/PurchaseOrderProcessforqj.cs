@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.Common;
 using System.Data.SqlClient;
 
-using StoreManager.Utility;
 
 namespace StoreManager.PurchaseOrderProcess
 {

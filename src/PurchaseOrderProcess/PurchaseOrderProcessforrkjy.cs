@@ -1,4 +1,3 @@
-using StoreManager.Utilities;
 using Newtonsoft.Json.Linq;
 using StoreManager.PurchaseOrderProcess;
 using System;

@@ -15,6 +15,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessforxzy : PurchaseOrderProcessBase
     {
+        private string sOutput = "";
 
         public override void BeforeOrdTmp(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
         {

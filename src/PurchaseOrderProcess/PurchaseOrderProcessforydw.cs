@@ -14,6 +14,7 @@ namespace StoreManager.PurchaseOrderProcess
 {
     class PurchaseOrderProcessforydw : PurchaseOrderProcessBase
     {
+        private string du = "";
         /// <summary>
         /// 自定义生成新单号方式
         /// </summary>

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
-using System.Data.SQLite;
 using MySql.Data.MySqlClient;
 
 namespace StoreManager.PurchaseOrderProcess

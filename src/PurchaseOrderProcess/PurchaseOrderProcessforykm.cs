@@ -1,6 +1,5 @@
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
-using StoreManager.Common;
 using System;
 using System.Collections;
 using System.Data;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using StoreManager.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using StoreManager.StoreSale;
 using System;
 using System.Data;
 using System.Windows.Forms;
@@ -11,6 +10,7 @@ namespace StoreManager.PurchaseOrderProcess
     /// </summary>
     internal class PurchaseOrderProcessforyr : PurchaseOrderProcessBase
     {
+        private string ErrorInfo = "";
 
         public override void BeforeOrdTmp(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
         {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using StoreManager.StoreSale;
 using System;
 using System.Windows.Forms;
 

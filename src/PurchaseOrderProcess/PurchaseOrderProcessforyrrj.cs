@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Data;
 using Newtonsoft.Json.Linq;
-using StoreManager.Utils;
 
 namespace StoreManager.PurchaseOrderProcess
 {

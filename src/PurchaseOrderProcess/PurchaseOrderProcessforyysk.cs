@@ -4,7 +4,6 @@ using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using Dramerix.BLLLimitFrame;
 using System.Windows.Forms;
 
 namespace StoreManager.PurchaseOrderProcess

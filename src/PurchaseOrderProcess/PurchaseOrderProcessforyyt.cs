@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using System.Net.Sockets;
-using StoreManager.Tools;
 using System.Data.OracleClient;
 using System.Data.OleDb;
 using System.Data.Odbc;

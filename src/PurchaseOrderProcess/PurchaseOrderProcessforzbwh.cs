@@ -55,7 +55,7 @@ namespace StoreManager.PurchaseOrderProcess
 
             if (!string.IsNullOrEmpty(insertPchShtOrder)) //插入 进货管理 汇总
             {
-                shtOrder = StoreManager.PurchaseOrderProcess.JsonProcess.replaceStr(shtOrder, jOrder, null, "进货管理 汇总插入");
+                shtOrder = StoreManager.JsonProcess.replaceStr(shtOrder, jOrder, null, "进货管理 汇总插入");
                 try
                 {
                     iRtn = SqlProcessor.ExecuteCommd(shtOrder, sqlCmd);
@@ -109,7 +109,7 @@ namespace StoreManager.PurchaseOrderProcess
 
                 if (!string.IsNullOrEmpty(updatePchShtDetail))//更新 进货管理 明细
                 {
-                    shtDetailUpdate = StoreManager.PurchaseOrderProcess.JsonProcess.replaceStr(shtDetailUpdate, jOrder, item, "进货管理 明细更新");
+                    shtDetailUpdate = StoreManager.JsonProcess.replaceStr(shtDetailUpdate, jOrder, item, "进货管理 明细更新");
                     try
                     {
                         SqlProcessor.ExecuteCommd(shtDetailUpdate, sqlCmd);
@@ -125,7 +125,7 @@ namespace StoreManager.PurchaseOrderProcess
 
                 if (!string.IsNullOrEmpty(updatePchShtOtherItem))//更新 进货管理 其它项 目
                 {
-                    shtOtherItemUpdate = StoreManager.PurchaseOrderProcess.JsonProcess.replaceStr(shtOtherItemUpdate, jOrder, item, "进货管理 其它明细更新");
+                    shtOtherItemUpdate = StoreManager.JsonProcess.replaceStr(shtOtherItemUpdate, jOrder, item, "进货管理 其它明细更新");
                     try
                     {
                         SqlProcessor.ExecuteCommd(shtOtherItemUpdate, sqlCmd);
@@ -142,7 +142,7 @@ namespace StoreManager.PurchaseOrderProcess
 
             if (!string.IsNullOrEmpty(updatePchShtOrder))//更新 进货管理 汇总
             {
-                shtOrderUpdate = StoreManager.PurchaseOrderProcess.JsonProcess.replaceStr(shtOrderUpdate, jOrder, null, "进货管理 汇总更新");
+                shtOrderUpdate = StoreManager.JsonProcess.replaceStr(shtOrderUpdate, jOrder, null, "进货管理 汇总更新");
                 sqlCmd.CommandText = shtOrderUpdate;
                 try
                 {

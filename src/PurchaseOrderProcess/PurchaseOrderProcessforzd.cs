@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 using StoreManager;
-using StoreManager.DBSqlProcess;
 using MySql.Data.MySqlClient;
 using System.Security.Cryptography;
 

@@ -102,7 +102,7 @@ namespace StoreManager
         /// <summary>
         /// 未配置数据库连接时, 按ERP类的默认参数寻找正式数据库
         /// </summary>
-        private void FindOfficialDb()
+        internal void FindOfficialDb()
         {
             PurchaseOrderProcessBase erp = RemoteOrder.ErpProcess;
             string dbName = erp.getOfficialDbName();

@@ -3,6 +3,7 @@
 // the socket server's address and the error reports, all computed from the files in its data folder
 // and from what it is sent. The socket server speaks one JSON object per line (UTF-8).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,9 @@ namespace CloudStub
         private readonly HttpListener http = new HttpListener();
         private readonly TcpListener socketServer;
         private readonly List<StreamWriter> clients = new List<StreamWriter>();
+
+        /// <summary>The reply lines received from StoreManager, in order.</summary>
+        public readonly BlockingCollection<string> Replies = new BlockingCollection<string>();
 
         public int HttpPort { get; private set; }
         public int SocketPort { get; private set; }
@@ -169,6 +173,7 @@ namespace CloudStub
                         while ((line = reader.ReadLine()) != null)
                         {
                             Console.WriteLine("reply " + line);
+                            Replies.Add(line);
                         }
                     }
                     catch (Exception)
@@ -183,10 +188,16 @@ namespace CloudStub
             }
         }
 
-        /// <summary>Sends the JSON message in the file, as one line, to every connected StoreManager.</summary>
+        /// <summary>Sends the JSON message in the file to every connected StoreManager.</summary>
         public int SendFile(string file)
         {
-            string line = JObject.Parse(File.ReadAllText(file, Encoding.UTF8)).ToString(Formatting.None);
+            return Send(File.ReadAllText(file, Encoding.UTF8));
+        }
+
+        /// <summary>Sends a JSON message, as one line, to every connected StoreManager.</summary>
+        public int Send(string json)
+        {
+            string line = JObject.Parse(json).ToString(Formatting.None);
             lock (clients)
             {
                 foreach (StreamWriter writer in clients)

@@ -62,10 +62,8 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbook(string fileName)
         {
             this.fileName = fileName;
-            using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(fileName)))
-            {
-                book = new XLWorkbook(stream);
-            }
+            // ClosedXML reads the source stream again when it saves, so it stays open
+            book = new XLWorkbook(new MemoryStream(File.ReadAllBytes(fileName)));
             Worksheets = new Sheets(book);
         }
 
@@ -76,10 +74,10 @@ namespace Microsoft.Office.Interop.Excel
             object AddToMru, object TextCodepage, object TextVisualLayout)
         {
             string path = Filename as string ?? fileName;
-            using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write))
-            {
-                book.SaveAs(stream);
-            }
+            // ClosedXML reads the stream it last saved to when it saves again, so that one stays open too
+            MemoryStream stream = new MemoryStream();
+            book.SaveAs(stream);
+            File.WriteAllBytes(path, stream.ToArray());
         }
 
         public void Close(object SaveChanges, object Filename, object RouteWorkbook)

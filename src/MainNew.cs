@@ -183,7 +183,7 @@ namespace StoreManager
                 return;
             }
             bool started = update.CheckBeginUpdate(true);
-            MessageBox.Show(started ? "已启动升级程序" : "当前版本已是最新或无需升级");
+            MessageBox.Show(started ? "发现新版本, 已启动升级程序" : "当前版本已是最新或无需升级");
         }
     }
 }

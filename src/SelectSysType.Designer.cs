@@ -34,7 +34,7 @@ namespace StoreManager
             // listSysType
             // 
             this.listSysType.FormattingEnabled = true;
-            this.listSysType.ItemHeight = 12;
+            this.listSysType.ItemHeight = 16;
             this.listSysType.Location = new System.Drawing.Point(14, 30);
             this.listSysType.Name = "listSysType";
             this.listSysType.Size = new System.Drawing.Size(260, 196);

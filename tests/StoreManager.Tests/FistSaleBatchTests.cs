@@ -20,26 +20,9 @@ namespace StoreManager.Tests
         [Fact]
         public void ExcelOp_creates_the_new_drugs_and_writes_each_row_result_into_the_sheet()
         {
+            // the sample sheet: a new drug, a code the ERP holds already, a code too long for the drug table
             string sheetPath = Path.Combine(fixture.DataDir, "firstsale.xlsx");
-            using (XLWorkbook book = new XLWorkbook())
-            {
-                IXLWorksheet sheet = book.AddWorksheet("首营");
-                string[][] rows =
-                {
-                    new[] { "序号", "drugCode", "drugName", "spec", "maker", "unit", "结果" },
-                    new[] { "1", "FS00001", "板蓝根颗粒", "10g*20袋", "白云山", "盒", "" },
-                    new[] { "2", "YP00001", "阿莫西林胶囊", "0.25g*24粒", "华北制药", "盒", "" },
-                    new[] { "3", "FS-CODE-LONGER-THAN-THE-COLUMN", "感冒灵颗粒", "10g*9袋", "三九", "盒", "" }
-                };
-                for (int r = 0; r < rows.Length; r++)
-                {
-                    for (int c = 0; c < rows[r].Length; c++)
-                    {
-                        sheet.Cell(r + 1, c + 1).Value = rows[r][c];
-                    }
-                }
-                book.SaveAs(sheetPath);
-            }
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "firstsale-sample.xlsx"), sheetPath);
             SysConfigManager config = SysConfigManager.Instance;
             config.WriteConfigData("FistSaleBatchSameSql", "select drugcode from druginfo where drugcode = 'VAL_drugCode'");
             config.WriteConfigData("FistSaleBatchSql", "insert into druginfo(drugcode, drugname, spec, maker, unit) values('VAL_drugCode', 'VAL_drugName', 'VAL_spec', 'VAL_maker', 'VAL_unit')");

@@ -61,6 +61,7 @@ namespace StoreManager
             JObject tmpObj = null;
             Dictionary<int, string> indexToCol = new Dictionary<int, string>();
             JArray sumArray = new JArray();
+            List<int> rowNums = new List<int>();
 
 
             Excel.Application excel = new Excel.Application();
@@ -71,7 +72,16 @@ namespace StoreManager
 
             object Nothing = System.Reflection.Missing.Value;
 
-            wb = excel.Workbooks.Open(excelPath, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing);
+            try
+            {
+                wb = excel.Workbooks.Open(excelPath, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing, Nothing);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ClosePro(filePath, excel, wb);
+                return;
+            }
 
             //指向Sheets(1)，也可以指定Sheets("Name") 
             Excel.Worksheet worksheet = (Excel.Worksheet)wb.Worksheets[1];
@@ -131,6 +141,7 @@ namespace StoreManager
                         if (r > 1)
                         {
                             sumArray.Add(tmpObj);
+                            rowNums.Add(r);
                             messageTipBox.ChangeTip2("解析进度" + ((float)r / (float)Nr * 100).ToString() + "%");
                         }
                     }
@@ -166,37 +177,37 @@ namespace StoreManager
                     {
                         case 0:
                             debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营查重未查", "[异常]");
-                            ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "未查";
+                            ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "未查";
                             break;
                         case 1:
                             debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营查重重复", "[异常]");
-                            ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "重复";
+                            ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "重复";
                             break;
                         case 2:
                             if (isSucess)
                             {
                                 debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营成功", "[成功]");
-                                ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "成功";
+                                ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "成功";
                             }
                             else
                             {
                                 debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营失败", "[异常]");
-                                ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "失败";
+                                ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "失败";
                             }
 
                             break;
                         case 3:
                             debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营查重异常", "[异常]");
-                            ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "异常";
+                            ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "异常";
                             break;
                         default:
                             debugLog.displayLog("序号: " + sumArray[s]["序号"].ToString() + " 新建首营查重异常", "[异常]");
-                            ((Excel.Range)worksheet.Cells[s + 2, Nc]).Value2 = "异常";
+                            ((Excel.Range)worksheet.Cells[rowNums[s], Nc]).Value2 = "异常";
 
                             break;
                     }
 
-                    excel.ActiveWorkbook.SaveAs(filePath, XlFileFormat.xlWorkbookNormal, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    excel.ActiveWorkbook.SaveAs(filePath, wb.FileFormat, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
 
                     messageTipBox.ChangeTip2("新建首营进度" + ((float)s / (float)count * 100).ToString() + "%");
                 }

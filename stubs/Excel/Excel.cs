@@ -8,7 +8,7 @@ namespace Microsoft.Office.Interop.Excel
 {
     public enum XlFileFormat
     {
-        xlWorkbookNormal = -4143
+        xlOpenXMLWorkbook = 51
     }
 
     public enum XlSaveAsAccessMode
@@ -69,6 +69,12 @@ namespace Microsoft.Office.Interop.Excel
 
         public Sheets Worksheets { get; private set; }
 
+        /// <summary>ClosedXML reads and writes only .xlsx workbooks.</summary>
+        public XlFileFormat FileFormat
+        {
+            get { return XlFileFormat.xlOpenXMLWorkbook; }
+        }
+
         public void SaveAs(object Filename, object FileFormat, object Password, object WriteResPassword,
             object ReadOnlyRecommended, object CreateBackup, XlSaveAsAccessMode AccessMode, object ConflictResolution,
             object AddToMru, object TextCodepage, object TextVisualLayout)
@@ -84,7 +90,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (SaveChanges is bool && (bool)SaveChanges)
             {
-                SaveAs(Filename as string ?? fileName, XlFileFormat.xlWorkbookNormal, null, null, null, null,
+                SaveAs(Filename as string ?? fileName, FileFormat, null, null, null, null,
                     XlSaveAsAccessMode.xlNoChange, null, null, null, null);
             }
             book.Dispose();

@@ -20,9 +20,13 @@ namespace StoreManager.Tests
         [Fact]
         public void ExcelOp_creates_the_new_drugs_and_writes_each_row_result_into_the_sheet()
         {
-            // the sample sheet: a new drug, a code the ERP holds already, a code too long for the drug table
+            // the sample sheet: a new drug, a blank row, a code the ERP holds already, a code too long for the drug table
             string sheetPath = Path.Combine(fixture.DataDir, "firstsale.xlsx");
-            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "firstsale-sample.xlsx"), sheetPath);
+            using (XLWorkbook sample = new XLWorkbook(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "firstsale-sample.xlsx")))
+            {
+                sample.Worksheet(1).Row(3).InsertRowsAbove(1);
+                sample.SaveAs(sheetPath);
+            }
             SysConfigManager config = SysConfigManager.Instance;
             config.WriteConfigData("FistSaleBatchSameSql", "select drugcode from druginfo where drugcode = 'VAL_drugCode'");
             config.WriteConfigData("FistSaleBatchSql", "insert into druginfo(drugcode, drugname, spec, maker, unit) values('VAL_drugCode', 'VAL_drugName', 'VAL_spec', 'VAL_maker', 'VAL_unit')");
@@ -52,8 +56,9 @@ namespace StoreManager.Tests
             {
                 IXLWorksheet sheet = book.Worksheet(1);
                 Assert.Equal("成功", sheet.Cell(2, 7).GetString());
-                Assert.Equal("重复", sheet.Cell(3, 7).GetString());
-                Assert.Equal("失败", sheet.Cell(4, 7).GetString());
+                Assert.Equal("", sheet.Cell(3, 7).GetString());
+                Assert.Equal("重复", sheet.Cell(4, 7).GetString());
+                Assert.Equal("失败", sheet.Cell(5, 7).GetString());
             }
         }
     }

@@ -13,7 +13,7 @@ namespace StoreManager
     **************************************************/
     class JsonProcess
     {
-        private static string valSplitStrForOrder = ",') ";
+        private static string valSplitStrForOrder = ",') \r\n\t";
 
         private string CombineSameBatch(string jsonStr)
         {
@@ -224,7 +224,7 @@ namespace StoreManager
                     }
                     else
                     {
-                        repStr = repStr.Replace(valStr, jObj[key].ToString());
+                        repStr = repStr.Replace(valStr, jObj[key].ToString().Replace("'", ""));
                     }
                 }
                 else

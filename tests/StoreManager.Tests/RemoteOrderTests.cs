@@ -105,6 +105,22 @@ namespace StoreManager.Tests
             DataTable price = StoreFixture.Query("select retailprice, memberprice from drugprice where drugcode = 'YP00002'");
             Assert.Equal(19.80m, price.Rows[0]["retailprice"]);
             Assert.Equal(17.90m, price.Rows[0]["memberprice"]);
+
+            // a template written over several lines: a variable ends at the line break
+            JObject message = JObject.Parse(fixture.Message("price"));
+            message["data"]["priceList"][1]["priceValue"] = "16.50";
+            try
+            {
+                fixture.ChangeStores(stores => stores["settings"]["31"]["price_update_sql"] =
+                    "update drugprice\r\nset retailprice = VAL_priceValue_1, memberprice = VAL_priceValue_2\r\nwhere drugcode = 'VAL_drugCode'");
+                SysConfigRequest.Instance.RequestSysConfig();
+                Assert.Equal(40001, (int)fixture.SendAndReply(message.ToString())["code"]);
+            }
+            finally
+            {
+                fixture.RestoreStores();
+            }
+            Assert.Equal(16.50m, StoreFixture.Query("select memberprice from drugprice where drugcode = 'YP00002'").Rows[0][0]);
         }
     }
 }

@@ -82,6 +82,7 @@ namespace StoreManager.PurchaseOrderProcess
             if(orderIdTemp.Equals(""))
             {
                 debugLog.displayLog("查询结果为空，执行sql语句：" + sqlStr, "");
+                return "";
             }
             else
             {

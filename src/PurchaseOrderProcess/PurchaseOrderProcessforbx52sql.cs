@@ -241,7 +241,7 @@ namespace StoreManager.PurchaseOrderProcess
 						throw ex;
 					}
 				}
-				if (text7.Contains("0001"))
+				if (text7.EndsWith("0001"))
 				{
 					if (!text3.Equals(""))
 					{

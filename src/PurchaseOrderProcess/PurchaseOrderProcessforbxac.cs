@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 
 namespace StoreManager.PurchaseOrderProcess
 {
@@ -301,7 +302,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (!sqlPchShtDetails.Equals(""))
                     {
                         //零售价为空时按0计
-                        string QuerySalePrice = string.Format("select lsj from  yaoid where yaoid = {0}", drugCode);
+                        string QuerySalePrice = string.Format("select lsj from  yaoid where yaoid = {0}", decimal.Parse(drugCode, NumberStyles.Number, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
                         string sSalePrice = GetResultStrinFormSQL(QuerySalePrice, sqlCmd);
                         if (string.IsNullOrEmpty(sSalePrice))
                         {
@@ -352,7 +353,7 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
 
-                if (billId.Contains("0001"))
+                if (billId.EndsWith("0001", StringComparison.Ordinal))
                 {
                     //插入采购其他明细
                     if (!sqlPchShtOthersItem.Equals(""))

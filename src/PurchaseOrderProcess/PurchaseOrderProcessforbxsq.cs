@@ -229,7 +229,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (!sqlPchShtDetails.Equals(""))
                     {
                         //零售价为空时按0计
-                        string QuerySalePrice = string.Format("select xsdj from  yaoid where yaoid = {0}", drugCode);
+                        string QuerySalePrice = string.Format("select xsdj from  yaoid where yaoid = '{0}'", drugCode.Replace("'", "''"));
                         string sSalePrice = GetResultStrinFormSQL(QuerySalePrice, sqlCmd);
                         if (string.IsNullOrEmpty(sSalePrice))
                         {

@@ -287,7 +287,7 @@ namespace StoreManager.PurchaseOrderProcess
           }
         }
 
-                if (newk3id.Contains(@"0001")) {
+                if (newk3id.EndsWith(@"0001")) {
                     if (!sqlStrForInsertPchShtOtherItem.Equals(""))
                     {
                         tempOtherStr = JsonProcess.replaceStr(tempOtherStr, jOrder, null, "采购管理 其他明细插入");

@@ -23,6 +23,7 @@ namespace StoreManager.PurchaseOrderProcess
         /// <returns></returns>
         protected string GetSqlforNewDrugCode(string LB)
         {
+            LB = LB.Replace("'", "''");
             if (SysConfigRequest.Instance.SqlStrForNewDrugCode.Equals(""))
             {
                 return string.Format("SELECT ISNULL(MAX(sx#)+1, '{0}'+'0001')   FROM  t_item_info  WHERE   LEFT(sx#,LEN(CONVERT(INT,'{0}'))) =  CONVERT(VARCHAR,CONVERT(INT,'{0}')) and sx# not like '10005%'", LB);
@@ -189,11 +190,11 @@ namespace StoreManager.PurchaseOrderProcess
             try
             {
                 string strSql = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
-                strSql = JsonProcess.replaceStr(strSql, tempData, null, "药品编码查询");
                 if (string.IsNullOrEmpty(strSql))
                 {
                     strSql = "SELECT *  FROM  t_item_info WHERE  tm = 'VAL_barCode' AND gg='VAL_pack'";
                 }
+                strSql = JsonProcess.replaceStr(strSql, tempData, null, "药品编码查询");
                 debugLog.displayLog("药品首营查重sql语句" + strSql, "");
                 if (!string.IsNullOrEmpty(GetResultStrinFormSQL(strSql)))
                 {
@@ -374,7 +375,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (string.IsNullOrEmpty(tempCodeStr))
                     {
                         tempCodeStr = machineNum + "0000000";
-                        strSqlTemp = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", int.Parse(tempCodeStr) + 1);
+                        strSqlTemp = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", int.Parse(tempCodeStr) + 1);
                         dbc.CommandText = strSqlTemp;
                         dbc.ExecuteNonQuery();
                     }
@@ -388,7 +389,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (string.IsNullOrEmpty(tempCodeStr))
                     {
                         tempCodeStr = machineNum + "0000000";
-                        strSqlTemp = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", int.Parse(tempCodeStr) + 1);
+                        strSqlTemp = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", int.Parse(tempCodeStr) + 1);
                         dbc.CommandText = strSqlTemp;
                         dbc.ExecuteNonQuery();
                     }

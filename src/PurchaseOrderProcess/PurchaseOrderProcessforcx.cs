@@ -200,7 +200,7 @@ namespace StoreManager.PurchaseOrderProcess
             ParamObj["spid"] = sid;
 
 
-            String sql2 = string.Format(GetSqlforNewDrugCode(), ParamObj["LB"]);
+            String sql2 = string.Format(GetSqlforNewDrugCode(), ParamObj["LB"] == null ? null : ParamObj["LB"].ToString().Replace("'", "''"));
             String result2 = GetResultStrinFormSQL(sql2, sqlCmd);
 
             ParamObj["drugCode"] = result2;

@@ -62,6 +62,7 @@ namespace StoreManager.PurchaseOrderProcess
                         rows = 0;
                         for (int i = 0; i < arrSQL.Length; i++)
                         {
+                            if (string.IsNullOrWhiteSpace(arrSQL[i])) continue;
                             sqlCmd.CommandText = arrSQL[i];
                             rows = 0;
                             try
@@ -106,6 +107,7 @@ namespace StoreManager.PurchaseOrderProcess
                             did1 = 0;
                             for (int i = 0; i < arrSQL.Length; i++)
                             {
+                                if (string.IsNullOrWhiteSpace(arrSQL[i])) continue;
                                 sqlCmd.CommandText = arrSQL[i];
                                 did1 = 0;
                                 try
@@ -145,6 +147,7 @@ namespace StoreManager.PurchaseOrderProcess
                             rows = 0;
                             for (int i = 0; i < arrSQL.Length; i++)
                             {
+                                if (string.IsNullOrWhiteSpace(arrSQL[i])) continue;
                                 sqlCmd.CommandText = arrSQL[i];
                                 rows = 0;
                                 try
@@ -185,6 +188,7 @@ namespace StoreManager.PurchaseOrderProcess
                         rows = 0;
                         for (int i = 0; i < arrSQL.Length; i++)
                         {
+                            if (string.IsNullOrWhiteSpace(arrSQL[i])) continue;
                             sqlCmd.CommandText = arrSQL[i];
                             rows = 0;
                             try

@@ -224,9 +224,9 @@ namespace StoreManager.PurchaseOrderProcess
                 }
             }
 
-            String head = ret.Substring(0, 2);
-            String datePart = ret.Substring(2, ret.Length - 6);
-            String numberPart = ret.Substring(ret.Length - 4, 4);
+            String head = ret.Equals("") ? "YD" : ret.Substring(0, 2);
+            String datePart = ret.Equals("") ? "" : ret.Substring(2, ret.Length - 6);
+            String numberPart = ret.Equals("") ? "0000" : ret.Substring(ret.Length - 4, 4);
             String newDatePart = DateTime.Now.ToString("yyMMdd");
             if (newDatePart == datePart)
             {

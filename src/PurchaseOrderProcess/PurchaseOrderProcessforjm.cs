@@ -185,12 +185,13 @@ namespace StoreManager.PurchaseOrderProcess
             else
             {
                 datestr = "0001";
+                querystr = DateTime.Now.ToString("yyMMdd");
             }
-            string newOrderIdTemp = prestr + datestr;
+            string newOrderIdTemp = prestr + querystr + datestr;
 
-            innerOrderId = prestr + datestr;
+            innerOrderId = prestr + querystr + datestr;
             
-            orderId = prestr +sheetType+ datestr;
+            orderId = prestr +sheetType+ querystr + datestr;
 
             return newOrderIdTemp;
         }

@@ -320,6 +320,8 @@ namespace StoreManager.PurchaseOrderProcess
             IDbCommand dbCmd = null;
 
             SqlProcessor.getSqlConForOrderSync(ref dbConn, ref dbCmd);
+            try
+            {
 
             foreach (JObject jsort in (JArray)data["sorts"])
             {
@@ -424,6 +426,12 @@ namespace StoreManager.PurchaseOrderProcess
                 throw new Exception("查询药品编码出现异常：" + ex.Message);
             }
             #endregion
+            }
+            catch
+            {
+                dbConn?.Close();
+                throw;
+            }
             IDbTransaction idt = dbConn.BeginTransaction();
             dbCmd.Transaction = idt;
             try

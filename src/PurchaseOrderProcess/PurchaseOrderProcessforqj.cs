@@ -205,6 +205,8 @@ namespace StoreManager.PurchaseOrderProcess
             string lastBillDate;
             string lastBillCount;
 
+            if (newBillNo.Equals(""))
+                newBillNo = "YD" + DateTime.Now.ToString("yyMMdd") + "0000";
             lastBillType = newBillNo.Substring(0, 2);
             lastBillDate = newBillNo.Substring(2, newBillNo.Length - 6);
             lastBillCount = newBillNo.Substring(newBillNo.Length - 4, 4);
@@ -217,14 +219,15 @@ namespace StoreManager.PurchaseOrderProcess
             }
             else
             {
+                lastBillDate = DateTime.Now.ToString("yyMMdd");
                 lastBillCount = "0001";
             }
 
-            string strRet = lastBillType + lastBillCount;
+            string strRet = lastBillType + lastBillDate + lastBillCount;
             //单号编码
-            innerOrderId = lastBillType + lastBillCount;
+            innerOrderId = lastBillType + lastBillDate + lastBillCount;
             //单据号（自然号）
-            orderId = lastBillType + sheetType + lastBillCount;
+            orderId = lastBillType + sheetType + lastBillDate + lastBillCount;
 
             return strRet;
         }

@@ -215,6 +215,8 @@ namespace StoreManager.PurchaseOrderProcess
 
                         for (int i = 0; i < temp.Length; i++)
                         {
+                            if (string.IsNullOrWhiteSpace(temp[i]))
+                                continue;
                             sqlCmd.CommandText = temp[i];
 
                             intReturn = 0;
@@ -263,6 +265,8 @@ namespace StoreManager.PurchaseOrderProcess
 
                             for (int i = 0; i < temp.Length; i++)
                             {
+                                if (string.IsNullOrWhiteSpace(temp[i]))
+                                    continue;
                                 sqlCmd.CommandText = temp[i];
 
                                 intReturnFinal = 0;
@@ -306,6 +310,8 @@ namespace StoreManager.PurchaseOrderProcess
 
                             for (int i = 0; i < temp.Length; i++)
                             {
+                                if (string.IsNullOrWhiteSpace(temp[i]))
+                                    continue;
                                 sqlCmd.CommandText = temp[i];
 
                                 intReturn = 0;
@@ -349,6 +355,8 @@ namespace StoreManager.PurchaseOrderProcess
 
                         for (int i = 0; i < temp.Length; i++)
                         {
+                            if (string.IsNullOrWhiteSpace(temp[i]))
+                                continue;
                             sqlCmd.CommandText = temp[i];
 
                             intReturn = 0;

@@ -62,7 +62,7 @@ namespace StoreManager.PurchaseOrderProcess
                         i++;
                     }
                 }
-                if (jdrugInfo["sortName_1"].ToString() == "不填")
+                if (jdrugInfo["sortName_1"]?.ToString() == "不填")
                 {
                     jdrugInfo["sortName_1"] = "";
                 }

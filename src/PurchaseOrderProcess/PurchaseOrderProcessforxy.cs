@@ -38,7 +38,7 @@ namespace StoreManager.PurchaseOrderProcess
                  + " INSERT xt_dqzl(dqbh,dqmc) \n"
                  + " SELECT  CASE  WHEN COUNT(*)>0 THEN  'ys'+ CONVERT(VARCHAR,MAX(CONVERT(INT,REPLACE(dqbh, 'ys','')))+1)  ELSE 'ys1' end ,'VAL_factory'"
                  + "  FROM  xt_dqzl  WHERE  dqbh LIKE 'ys%' AND  ISNUMERIC(REPLACE(dqbh,'ys','')) = 1\n"
-                 + " SELECT MAX(dqbh) FROM xt_dqzl where isnumeric(dqbh) =1 \n"
+                 + " SELECT dqbh FROM xt_dqzl WHERE dqmc = 'VAL_factory' \n"
                  + " END";
             strSlq = JsonProcess.replaceStr(strSlq, jdrugInfo, null, "获取计量单位id");
             return GetResultStrinFormSQL(strSlq, sqlCmd).Trim();

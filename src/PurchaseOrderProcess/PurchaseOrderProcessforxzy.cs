@@ -216,9 +216,9 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
             }
-            string flagStr = lastSheetNo.Substring(0, 2);
-            string lastSheetId = lastSheetNo.Substring(2, lastSheetNo.Length-6);
-            string curSheetId = lastSheetNo.Substring(lastSheetNo.Length - 4, 4);
+            string flagStr = lastSheetNo.Equals("") ? "YD" : lastSheetNo.Substring(0, 2);
+            string lastSheetId = lastSheetNo.Equals("") ? "" : lastSheetNo.Substring(2, lastSheetNo.Length-6);
+            string curSheetId = lastSheetNo.Equals("") ? "0000" : lastSheetNo.Substring(lastSheetNo.Length - 4, 4);
             if (DateTime.Now.ToString("yyMMdd") == lastSheetId)
             {
                 //当前时间和上次使用时间匹配,递增
@@ -232,9 +232,9 @@ namespace StoreManager.PurchaseOrderProcess
                 curSheetId = "0001";
             }
 
-            string sheetNO = flagStr + curSheetId;
-            innerOrderId = flagStr + curSheetId;
-            orderId = flagStr + sheetType + curSheetId;
+            string sheetNO = flagStr + lastSheetId + curSheetId;
+            innerOrderId = flagStr + lastSheetId + curSheetId;
+            orderId = flagStr + sheetType + lastSheetId + curSheetId;
             return sheetNO;
         }
     }

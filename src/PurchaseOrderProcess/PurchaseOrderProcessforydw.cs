@@ -670,6 +670,8 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception e)
                 {
                     debugLog.displayLog("取系统编码出现异常：" + e.Message, "");
+                    try { sqlTran.Rollback(); } catch (Exception) { }
+                    sqlConn.Close();
                     throw new Exception("取系统编码出现异常：" + e.Message);
                 }
                 jCreatSpecOrder["SysSerialId"] = sysNewSerialID;
@@ -695,6 +697,8 @@ namespace StoreManager.PurchaseOrderProcess
             catch (Exception e)
             {
                 debugLog.displayLog("查询编码是否存在出现异常 异常信息是：" + jCreatSpecOrder.ToString(), "");
+                try { sqlTran.Rollback(); } catch (Exception) { }
+                sqlConn.Close();
                 throw e;
             }
 

@@ -50,7 +50,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog("取采购记录新单号出现异常：" + ex.Message);
                 throw new Exception("取采购记录新单号出现异常:" + ex.Message);
             }
-            if (retValuesMap["retvalue_jhdh"].Equals("") || retValuesMap["retvalue_jhdid"].Equals(""))
+            if (retValuesMap["retvalue_jhdh"] == 0 || retValuesMap["retvalue_jhdid"].Equals(""))
             {
                 debugLog.displayLog("采购记录生成的新单号为空。。。");
                 throw new Exception("采购记录生成的新单号为空。。。");

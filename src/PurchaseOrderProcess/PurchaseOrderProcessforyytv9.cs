@@ -52,7 +52,7 @@ namespace StoreManager.PurchaseOrderProcess
             if(type=="YP")
             {
                 getBillIdSql = "YP-" + DateTime.Now.ToString("yyyy-MM-dd") + "-";
-                sqlStr = string.Format("SELECT  '{0}' + CASE WHEN LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=1 THEN '000' when LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=2 THEN '00' when LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=3 THEN '0' ELSE '' END  +CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001'))  FROM  GspTable   WHERE  billcode LIKE '{0}%' AND  billtype = 22", getBillIdSql);
+                sqlStr = string.Format("SELECT  CASE WHEN LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=1 THEN '000' when LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=2 THEN '00' when LEN(CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001')))=3 THEN '0' ELSE '' END  +CONVERT(VARCHAR,ISNULL(MAX(RIGHT(billcode,4))+1,'0001'))  FROM  GspTable   WHERE  billcode LIKE '{0}%' AND  billtype = 22", getBillIdSql);
             }
             string str= this.GetResultStrinFormSQL(sqlStr, sqlCmd);
             debugLog.displayLog(getBillIdSql + str, "");

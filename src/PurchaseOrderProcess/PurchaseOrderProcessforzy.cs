@@ -178,7 +178,7 @@ namespace StoreManager.PurchaseOrderProcess
                     jDInfo["sortName_" + jDInfo["sorts"][idx]["sortListId"]?.ToString()] = jDInfo["sorts"][idx]["sortName"].ToString();
                 }
             }
-            string getNewDrugCode = string.Format(GetSqlforNewDrugCode(), jDInfo["LB"]);
+            string getNewDrugCode = string.Format(GetSqlforNewDrugCode(), jDInfo["LB"]?.ToString().Replace("'", "''"));
             string newDrugCode = GetResultStrinFormSQL(getNewDrugCode, dbc);
             jDInfo["drugCode"] = newDrugCode;
             debugLog.displayLog("newDrugCode", "");

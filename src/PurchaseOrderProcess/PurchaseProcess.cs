@@ -161,6 +161,10 @@ namespace StoreManager.PurchaseOrderProcess
             }
 
             string inorderno = GetResultStrinFormSQL(labstr, sqlCmd);
+            if (string.IsNullOrEmpty(inorderno))
+            {
+                inorderno = (DateTime.Now.Year % 1000).ToString().PadLeft(3, '0') + "000000";
+            }
             string year_till_now = inorderno.Substring(0,3);
             string day_of_year = inorderno.Substring(3,3);
             string serise_no = inorderno.Substring(6,3);

@@ -1422,7 +1422,7 @@ namespace  StoreManager
                 }
 
 
-                if (requstDrugObj["priceList"] != null || !(requstDrugObj["priceList"] is JArray))
+                if (requstDrugObj["priceList"] != null && (requstDrugObj["priceList"] is JArray))
                 {
                     JArray array = requstDrugObj["priceList"] as JArray;
                     for (int priceIndex = 0, priceCount = array.Count; priceIndex < priceCount; priceIndex++)
@@ -1492,7 +1492,22 @@ namespace  StoreManager
             catch (Exception ex)
             {
                 debugLog.displayLog("药品价格修改异常 异常信息是：" + requstDrugObj.ToString(), "[异常]");
+                try
+                {
+                    wIDBTransaction.Rollback();
+                }
+                catch (Exception rollEx)
+                {
+                    debugLog.displayLog("药品价格修改回滚出现异常：" + rollEx.Message, "[异常]");
+                }
                 throw ex;
+            }
+            finally
+            {
+                if (wDBConnection != null)
+                {
+                    wDBConnection.Close();
+                }
             }
 
             return priceChanged;

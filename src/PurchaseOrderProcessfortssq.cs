@@ -55,7 +55,7 @@ namespace StoreManager
                             i++;
                         }
                     }
-                    if (sourceObj["sortName_1"].ToString() == "不填")
+                    if (sourceObj["sortName_1"]?.ToString() == "不填")
                     {
                         sourceObj["sortName_1"] = "";
                     }

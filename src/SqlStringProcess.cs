@@ -93,7 +93,7 @@ namespace StoreManager
                 for (int i = 0,size = Units.Count; i < size; i++)
                 {
                     // 防止有一些拼接信息截取运维配置的用户
-                    if (Units[i].sql.Contains("delete")&& !Units[i].sql.Contains("delete,")|| Units[i].sql.Contains("drop"))
+                    if (Units[i].sql.ToLower().Contains("delete")&& !Units[i].sql.ToLower().Contains("delete,")|| Units[i].sql.ToLower().Contains("drop"))
                     {// 如果有删除信息的关键字 则清空定义
                         Units.Clear();
                         isSqlSafe = false;
@@ -161,15 +161,15 @@ namespace StoreManager
                                 current[i].property.Value = scalar.ToString();
                                 if (current[i].OrderType == "all")
                                 {
-                                    jOrder.Add(current[i].property);
+                                    jOrder[current[i].property.Name] = scalar.ToString();
                                 }
                                 else if (current[i].OrderType == "total")
                                 {
-                                    jOrder.Add(current[i].property);
+                                    jOrder[current[i].property.Name] = scalar.ToString();
                                 }
                                 else if (current[i].OrderType == "detail")
                                 {
-                                    jDetail.Add(current[i].property);
+                                    jDetail[current[i].property.Name] = scalar.ToString();
                                 }
                             }
                         }

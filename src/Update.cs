@@ -89,6 +89,7 @@ namespace StoreManager
         public bool CheckBeginUpdate(bool isUpdateByHand = false)
         {
             bool needUpdate = false;
+            int savedUpdateNew = UPDATE_NEW;
             if (isUpdateByHand)
             {
                 // 手动点击检查更新按钮时，读取最新的升级配置开关配置
@@ -156,6 +157,7 @@ namespace StoreManager
 
                 SqlProcessor.uploadStoreErrorLog("获取升级版本信息出现异常：" + e.Message, "startWorkForUpdate");
             }
+            UPDATE_NEW = savedUpdateNew;
             return needUpdate;
         }
 

@@ -39,6 +39,11 @@ namespace StoreManager.Tests
                 Assert.Null(PackageDue(update, "1", "1.0.0.0"));
                 Assert.Equal(domain + "/package/StoreManager-1.0.2.0.zip", PackageDue(update, "2", "1.0.0.0"));
                 Assert.Null(PackageDue(update, "0", "1.0.1.0"));
+
+                // a check by hand leaves the automatic checks to the settings
+                PackageDue(update, "0", "1.0.0.0");
+                update.CheckBeginUpdate(true);
+                Assert.Null(PackageDue(update, "0", "1.0.1.0"));
             }
             finally
             {

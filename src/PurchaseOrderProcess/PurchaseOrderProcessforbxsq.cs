@@ -282,7 +282,7 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
 
-                if (billId.Contains("0001"))
+                if (billId.EndsWith("0001"))
                 {
                     //插入采购其他明细
                     if (!sqlPchShtOthersItem.Equals(""))

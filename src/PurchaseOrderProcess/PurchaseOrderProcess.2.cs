@@ -73,9 +73,9 @@ namespace StoreManager.PurchaseOrderProcess
 
             }
 
-            string sheetn = billValue.Substring(0, 2);
-            string billDate = billValue.Substring(2, billValue.Length - 6);
-            string number = billValue.Substring(billValue.Length - 4, 4);
+            string sheetn = billValue.Equals("") ? "YD" : billValue.Substring(0, 2);
+            string billDate = billValue.Equals("") ? "" : billValue.Substring(2, billValue.Length - 6);
+            string number = billValue.Equals("") ? "0000" : billValue.Substring(billValue.Length - 4, 4);
             string _innerOrderId;
             string _OrderId;
 
@@ -559,6 +559,7 @@ namespace StoreManager.PurchaseOrderProcess
                         updateRows1 = 0;
                         for (int j = 0; j < strA.Length; j++)
                         {
+                            if (string.IsNullOrWhiteSpace(strA[j])) continue;
                             sqlCmd.CommandText = strA[j];
                             updateRows1 = 0;
                             try { updateRows1 = sqlCmd.ExecuteNonQuery(); }
@@ -601,6 +602,7 @@ namespace StoreManager.PurchaseOrderProcess
                             updateRows2 = 0;
                             for (int j = 0; j < strA.Length; j++)
                             {
+                                if (string.IsNullOrWhiteSpace(strA[j])) continue;
                                 sqlCmd.CommandText = strA[j];
                                 updateRows2 = 0;
                                 try { updateRows2 = sqlCmd.ExecuteNonQuery(); }
@@ -639,6 +641,7 @@ namespace StoreManager.PurchaseOrderProcess
                             updateRows1 = 0;
                             for (int j = 0; j < strA.Length; j++)
                             {
+                                if (string.IsNullOrWhiteSpace(strA[j])) continue;
                                 sqlCmd.CommandText = strA[j];
                                 updateRows1 = 0;
                                 try { updateRows1 = sqlCmd.ExecuteNonQuery(); }
@@ -680,6 +683,7 @@ namespace StoreManager.PurchaseOrderProcess
                         updateRows1 = 0;
                         for (int j = 0; j < strA.Length; j++)
                         {
+                            if (string.IsNullOrWhiteSpace(strA[j])) continue;
                             sqlCmd.CommandText = strA[j];
                             updateRows1 = 0;
                             try { updateRows1 = sqlCmd.ExecuteNonQuery(); }

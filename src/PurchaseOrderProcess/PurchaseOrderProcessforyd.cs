@@ -158,8 +158,7 @@ namespace StoreManager.PurchaseOrderProcess
 				""
 			}));
             string result = "";
-            bool flag = conn.State == ConnectionState.Closed;
-            if (flag)
+            if (conn.State == ConnectionState.Closed)
             {
                 try
                 {
@@ -179,23 +178,17 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                     foreach (string nd in dbnames)
                     {
-                        bool flag2 = nd.Equals("master");
-                        if (!flag2)
+                        if (!nd.Equals("master"))
                         {
-                            bool flag3 = nd.Equals("model");
-                            if (!flag3)
+                            if (!nd.Equals("model"))
                             {
-                                bool flag4 = nd.Equals("msdb");
-                                if (!flag4)
+                                if (!nd.Equals("msdb"))
                                 {
-                                    bool flag5 = nd.Equals("Northwind");
-                                    if (!flag5)
+                                    if (!nd.Equals("Northwind"))
                                     {
-                                        bool flag6 = nd.Equals("pubs");
-                                        if (!flag6)
+                                        if (!nd.Equals("pubs"))
                                         {
-                                            bool flag7 = nd.Equals("tempdb");
-                                            if (!flag7)
+                                            if (!nd.Equals("tempdb"))
                                             {
                                                 string checksql = string.Format("Select COUNT(*) from [{0}]..sysObjects Where xtype='U'and [name]<>'dtproperties' and name='retmxls'", nd.Replace("]", "]]"));
                                                 DataTable dt2 = new DataTable();
@@ -206,8 +199,7 @@ namespace StoreManager.PurchaseOrderProcess
                                                 }
                                                 foreach (DataRow dr2 in dt2.Rows)
                                                 {
-                                                    bool flag8 = dr2[0].ToString().Equals("1");
-                                                    if (flag8)
+                                                    if (dr2[0].ToString().Equals("1"))
                                                     {
                                                         useDbNames.Add(nd);
                                                     }
@@ -219,8 +211,7 @@ namespace StoreManager.PurchaseOrderProcess
                             }
                         }
                     }
-                    bool flag9 = useDbNames.Count > 1;
-                    if (flag9)
+                    if (useDbNames.Count > 1)
                     {
                         foreach (string udn in useDbNames)
                         {
@@ -233,15 +224,13 @@ namespace StoreManager.PurchaseOrderProcess
                             }
                             foreach (DataRow dr3 in dt3.Rows)
                             {
-                                bool flag10 = int.Parse((dr3[0] == null) ? "0" : dr3[0].ToString()) > 0;
-                                if (flag10)
+                                if (int.Parse((dr3[0] == null) ? "0" : dr3[0].ToString()) > 0)
                                 {
                                     effetDates.Add(udn);
                                 }
                             }
                         }
-                        bool flag11 = effetDates.Count == 1;
-                        if (flag11)
+                        if (effetDates.Count == 1)
                         {
                             result = effetDates[0].ToString();
                         }
@@ -249,15 +238,13 @@ namespace StoreManager.PurchaseOrderProcess
                         {
                             for (int i = 0; i < useDbNames.Count; i++)
                             {
-                                bool flag12 = useDbNames[i].ToString().Contains("lx");
-                                if (flag12)
+                                if (useDbNames[i].ToString().Contains("lx"))
                                 {
                                     useDbNames.RemoveAt(i);
                                     i--;
                                 }
                             }
-                            bool flag13 = useDbNames.Count == 1;
-                            if (flag13)
+                            if (useDbNames.Count == 1)
                             {
                                 result = useDbNames[0].ToString();
                             }
@@ -276,8 +263,7 @@ namespace StoreManager.PurchaseOrderProcess
                                         adp4.Fill(dt4);
                                     }
                                     int tablecount = int.Parse((dt4.Rows[0][0] == null) ? "0" : dt4.Rows[0][0].ToString());
-                                    bool flag14 = tablecount > maxnum;
-                                    if (flag14)
+                                    if (tablecount > maxnum)
                                     {
                                         maxnum = tablecount;
                                         maxInde = j;

@@ -18,34 +18,34 @@ namespace StoreManager.PurchaseOrderProcess
 			try
 			{
 				string sql = "Select top 1 cgdh from [cg0]";
-				string str = "";
-				str = base.GetResultStrinFormSQL(sql, sqlCmd).Trim();
-				if (string.IsNullOrEmpty(str))
+				string newSheetId = "";
+				newSheetId = base.GetResultStrinFormSQL(sql, sqlCmd).Trim();
+				if (string.IsNullOrEmpty(newSheetId))
 				{
-					string str2 = DateTime.Now.ToString("yyyyMMdd");
-					string str3 = "RK" + str2;
-					string text = base.GetResultStrinFormSQL("Select cgdh+1 from danhao  where sdate = '" + str2 + "'");
-					if (text == "NULL")
+					string billDate = DateTime.Now.ToString("yyyyMMdd");
+					string pchHead = "RK" + billDate;
+					string billNumber = base.GetResultStrinFormSQL("Select cgdh+1 from danhao  where sdate = '" + billDate + "'");
+					if (billNumber == "NULL")
 					{
-						text = "";
+						billNumber = "";
 					}
-					if (!string.IsNullOrEmpty(text))
+					if (!string.IsNullOrEmpty(billNumber))
 					{
-						int num = 4 - text.Length;
-						for (int i = 0; i < num; i++)
+						int zeroCount = 4 - billNumber.Length;
+						for (int i = 0; i < zeroCount; i++)
 						{
-							str += "0";
+							newSheetId += "0";
 						}
-						str += text;
-						str = str3 + str;
+						newSheetId += billNumber;
+						newSheetId = pchHead + newSheetId;
 					}
 					else
 					{
-						str = str3 + "0001";
+						newSheetId = pchHead + "0001";
 					}
 				}
-				debugLog.displayLog(str, "");
-				result = str;
+				debugLog.displayLog(newSheetId, "");
+				result = newSheetId;
 			}
 			catch (Exception ex)
 			{
@@ -66,8 +66,8 @@ namespace StoreManager.PurchaseOrderProcess
 
 		public override void BeforePchSht(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
 		{
-			string newSheetIdByProcedureForBX5_ = this.getNewSheetIdByProcedureForBX5_3(sqlCmd, debugLog);
-			jOrder["billID"] = newSheetIdByProcedureForBX5_;
+			string pchShtSheetId = this.getNewSheetIdByProcedureForBX5_3(sqlCmd, debugLog);
+			jOrder["billID"] = pchShtSheetId;
 		}
 
 		public override bool InitDrugInfo(string msgId, ref JObject requstObj, Log debugLog)
@@ -78,91 +78,91 @@ namespace StoreManager.PurchaseOrderProcess
 				SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
 				return false;
 			}
-			JObject jObject = (JObject)requstObj["data"];
+			JObject data = (JObject)requstObj["data"];
 			debugLog.displayLog("开始进行商品属性类别列表的处理", "");
 			try
 			{
-				foreach (JObject jObject2 in (JArray)jObject["sorts"])
+				foreach (JObject sort in (JArray)data["sorts"])
 				{
-					if (jObject2["sortListId"].ToString().Trim() == "1")
+					if (sort["sortListId"].ToString().Trim() == "1")
 					{
-						jObject["type1"] = jObject2["sortName"].ToString();
+						data["type1"] = sort["sortName"].ToString();
 					}
-					else if (jObject2["sortListId"].ToString().Trim() == "2")
+					else if (sort["sortListId"].ToString().Trim() == "2")
 					{
-						jObject["type2"] = jObject2["sortName"].ToString();
+						data["type2"] = sort["sortName"].ToString();
 					}
-					else if (jObject2["sortListId"].ToString().Trim() == "3")
+					else if (sort["sortListId"].ToString().Trim() == "3")
 					{
-						jObject["jx"] = jObject2["sortName"].ToString();
+						data["jx"] = sort["sortName"].ToString();
 					}
 				}
-				if (jObject["sorts"] != null || !(jObject["sorts"] is JArray))
+				if (data["sorts"] != null || !(data["sorts"] is JArray))
 				{
-					JArray jarray = jObject["sorts"] as JArray;
-					for (int j = 0; j < jarray.Count; j++)
+					JArray sorts = data["sorts"] as JArray;
+					for (int j = 0; j < sorts.Count; j++)
 					{
-						if (jarray[j] == null)
+						if (sorts[j] == null)
 						{
 							throw new Exception(string.Format("sorts[{0}]为空", j));
 						}
-						if (jarray[j]["sortListId"] == null)
+						if (sorts[j]["sortListId"] == null)
 						{
 							throw new Exception(string.Format("sorts[{0}][sortListId]为空", j));
 						}
-						if (jarray[j]["sortId"] == null)
+						if (sorts[j]["sortId"] == null)
 						{
 							throw new Exception(string.Format("sorts[{0}][sortId]为空", j));
 						}
-						if (jarray[j]["sortName"] == null)
+						if (sorts[j]["sortName"] == null)
 						{
 							throw new Exception(string.Format("sorts[{0}][sortName]为空", j));
 						}
-						jObject["sortId_" + jObject["sorts"][j]["sortListId"]] = jObject["sorts"][j]["sortId"].ToString();
-						jObject["sortName_" + jObject["sorts"][j]["sortListId"]] = jObject["sorts"][j]["sortName"].ToString();
+						data["sortId_" + data["sorts"][j]["sortListId"]] = data["sorts"][j]["sortId"].ToString();
+						data["sortName_" + data["sorts"][j]["sortListId"]] = data["sorts"][j]["sortName"].ToString();
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
-				debugLog.displayLog(text, "");
-				SqlProcessor.uploadStoreErrorLog(text, "proRemoteOrder");
+				string errmsg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
+				debugLog.displayLog(errmsg, "");
+				SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
 				return false;
 			}
 			debugLog.displayLog("商品属性类别列表的处理完成,开始生成新的drugCode", "");
 			try
 			{
-				string text2 = this.GetSqlforNewDrugCode();
-				if (string.IsNullOrWhiteSpace(text2))
+				string sqlstr = this.GetSqlforNewDrugCode();
+				if (string.IsNullOrWhiteSpace(sqlstr))
 				{
-					string text = "新建首营获取的商品编码sql为空";
-					debugLog.displayLog(text, "");
-					SqlProcessor.uploadStoreErrorLog(text, "proRemoteOrder");
+					string errmsg = "新建首营获取的商品编码sql为空";
+					debugLog.displayLog(errmsg, "");
+					SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
 					return false;
 				}
-				if (jObject["drugCode"] == null || jObject["drugCode"].ToString().Equals(""))
+				if (data["drugCode"] == null || data["drugCode"].ToString().Equals(""))
 				{
-					string result = "";
-					text2 = JsonProcess.replaceStr(text2, jObject, null, "药品首营新增首营药品编码");
-					debugLog.displayLog("准备生成新的drugCode, 运行的sql为: " + text2, "");
-					result = this.GetResultStrinFormSQL(text2);
-					jObject["drugCode"] = result;
+					string drugCode = "";
+					sqlstr = JsonProcess.replaceStr(sqlstr, data, null, "药品首营新增首营药品编码");
+					debugLog.displayLog("准备生成新的drugCode, 运行的sql为: " + sqlstr, "");
+					drugCode = this.GetResultStrinFormSQL(sqlstr);
+					data["drugCode"] = drugCode;
 				}
-				if (jObject["drugCode"] == null || jObject["drugCode"].ToString().Equals(""))
+				if (data["drugCode"] == null || data["drugCode"].ToString().Equals(""))
 				{
-					string text = "新建首营获取的商品编码为空";
-					debugLog.displayLog(text, "");
-					SqlProcessor.uploadStoreErrorLog(text, "proRemoteOrder");
+					string errmsg = "新建首营获取的商品编码为空";
+					debugLog.displayLog(errmsg, "");
+					SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
 					return false;
 				}
-				debugLog.displayLog("药品首营新增首营药品编码为: " + jObject["drugCode"].ToString(), "");
+				debugLog.displayLog("药品首营新增首营药品编码为: " + data["drugCode"].ToString(), "");
 			}
 			catch (Exception ex)
 			{
-				string text = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
-				debugLog.displayLog(text, "");
-				SqlProcessor.uploadStoreErrorLog(text, "proRemoteOrder");
+				string errmsg = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
+				debugLog.displayLog(errmsg, "");
+				SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
 				return false;
 			}
 			return true;
@@ -170,43 +170,43 @@ namespace StoreManager.PurchaseOrderProcess
 
 		public override int proOrderInsertForPchSht(IDbConnection sqlConn, IDbCommand sqlCmd, JObject jOrder, Log debugLog)
 		{
-			string text = SysConfigRequest.Instance.SqlStrForInsertPchShtOrder;
-			string text2 = SysConfigRequest.Instance.SqlStrForInsertPchShtDetail;
-			string text3 = SysConfigRequest.Instance.SqlStrForInsertPchShtOtherItem;
-			string text4 = SysConfigRequest.Instance.SqlStrForUpdatePchShtOrder;
-			string text5 = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
-			string text6 = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
-			string cmdText = text;
-			string cmdText2 = text2;
-			string cmdText3 = text3;
-			string cmdText4 = text6;
-			int num = (int)jOrder["orderId"];
-			string text7 = jOrder["billID"].ToString();
-			int num2 = 0;
-			int num3 = 0;
-			decimal d = default(decimal);
-			if (num2 == 0)
+			string sqlPchSht = SysConfigRequest.Instance.SqlStrForInsertPchShtOrder;
+			string sqlPchShtDetails = SysConfigRequest.Instance.SqlStrForInsertPchShtDetail;
+			string sqlPchShtOthersItem = SysConfigRequest.Instance.SqlStrForInsertPchShtOtherItem;
+			string sqlUpdatePchSht = SysConfigRequest.Instance.SqlStrForUpdatePchShtOrder;
+			string sqlUpdatePchShtDetails = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
+			string sqlUpdatePchShtOthersItem = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
+			string sqlstrPchSht = sqlPchSht;
+			string sqlstrPchShtDetails = sqlPchShtDetails;
+			string sqlstrPchShtOthersItem = sqlPchShtOthersItem;
+			string sqlstrUpdatePchSht = sqlUpdatePchShtOthersItem;
+			int orderId = (int)jOrder["orderId"];
+			string billId = jOrder["billID"].ToString();
+			int getrowNum = 0;
+			int writeNum = 0;
+			decimal pchSum = default(decimal);
+			if (getrowNum == 0)
 			{
-				foreach (JObject jObject in jOrder["details"])
+				foreach (JObject jitem in jOrder["details"])
 				{
-					string text8 = jObject["drugCode"].ToString();
-					if (!text2.Equals(""))
+					string drugCode = jitem["drugCode"].ToString();
+					if (!sqlPchShtDetails.Equals(""))
 					{
-						string text9 = "";
+						string sSalePrice = "";
 						long drugId;
-						if (long.TryParse(text8.Trim(), out drugId))
+						if (long.TryParse(drugCode.Trim(), out drugId))
 						{
 							string sql = "select xsdj from  yaoid where yaoid = " + drugId.ToString();
-							text9 = base.GetResultStrinFormSQL(sql, sqlCmd);
+							sSalePrice = base.GetResultStrinFormSQL(sql, sqlCmd);
 						}
-						if (string.IsNullOrEmpty(text9))
+						if (string.IsNullOrEmpty(sSalePrice))
 						{
-							text9 = "0";
+							sSalePrice = "0";
 						}
-						d += decimal.Parse(text9);
-						cmdText2 = JsonProcess.replaceStr(cmdText2, jOrder, jObject, "采购管理 明细插入");
-						debugLog.displayLog(cmdText2, "");
-						sqlCmd.CommandText = cmdText2;
+						pchSum += decimal.Parse(sSalePrice);
+						sqlstrPchShtDetails = JsonProcess.replaceStr(sqlstrPchShtDetails, jOrder, jitem, "采购管理 明细插入");
+						debugLog.displayLog(sqlstrPchShtDetails, "");
+						sqlCmd.CommandText = sqlstrPchShtDetails;
 						try
 						{
 							sqlCmd.ExecuteNonQuery();
@@ -214,22 +214,22 @@ namespace StoreManager.PurchaseOrderProcess
 						catch (Exception ex)
 						{
 							debugLog.displayLog("插入采购明细表时出现异常", "");
-							debugLog.displayLog("异常发生在 订单号=" + num.ToString() + "及药品编码=" + text8 + "处", "");
+							debugLog.displayLog("异常发生在 订单号=" + orderId.ToString() + "及药品编码=" + drugCode + "处", "");
 							throw ex;
 						}
-						cmdText2 = text2;
+						sqlstrPchShtDetails = sqlPchShtDetails;
 					}
 				}
-				if (!cmdText.Equals(""))
+				if (!sqlstrPchSht.Equals(""))
 				{
-					if (d == 0m)
+					if (pchSum == 0m)
 					{
-						d = decimal.Parse(jOrder["cost"].ToString());
+						pchSum = decimal.Parse(jOrder["cost"].ToString());
 					}
-					jOrder["xsje"] = d;
-					cmdText = JsonProcess.replaceStr(cmdText, jOrder, null, "采购订单 汇总插入");
-					debugLog.displayLog(cmdText, "");
-					sqlCmd.CommandText = cmdText;
+					jOrder["xsje"] = pchSum;
+					sqlstrPchSht = JsonProcess.replaceStr(sqlstrPchSht, jOrder, null, "采购订单 汇总插入");
+					debugLog.displayLog(sqlstrPchSht, "");
+					sqlCmd.CommandText = sqlstrPchSht;
 					try
 					{
 						sqlCmd.ExecuteNonQuery();
@@ -237,17 +237,17 @@ namespace StoreManager.PurchaseOrderProcess
 					catch (Exception ex)
 					{
 						debugLog.displayLog("插入采购汇总表时出现异常", "");
-						debugLog.displayLog("异常订单号为：" + num.ToString(), "");
+						debugLog.displayLog("异常订单号为：" + orderId.ToString(), "");
 						throw ex;
 					}
 				}
-				if (text7.Trim().EndsWith("0001", StringComparison.Ordinal))
+				if (billId.Trim().EndsWith("0001", StringComparison.Ordinal))
 				{
-					if (!text3.Equals(""))
+					if (!sqlPchShtOthersItem.Equals(""))
 					{
-						cmdText3 = JsonProcess.replaceStr(cmdText3, jOrder, null, "采购管理 其他明细插入");
-						debugLog.displayLog(cmdText3, "");
-						sqlCmd.CommandText = cmdText3;
+						sqlstrPchShtOthersItem = JsonProcess.replaceStr(sqlstrPchShtOthersItem, jOrder, null, "采购管理 其他明细插入");
+						debugLog.displayLog(sqlstrPchShtOthersItem, "");
+						sqlCmd.CommandText = sqlstrPchShtOthersItem;
 						try
 						{
 							sqlCmd.ExecuteNonQuery();
@@ -255,17 +255,17 @@ namespace StoreManager.PurchaseOrderProcess
 						catch (Exception ex)
 						{
 							debugLog.displayLog("插入采购其他明细表时出现异常", "");
-							debugLog.displayLog("异常发生在 订单号=" + num.ToString(), "");
+							debugLog.displayLog("异常发生在 订单号=" + orderId.ToString(), "");
 							throw ex;
 						}
-						cmdText3 = text3;
+						sqlstrPchShtOthersItem = sqlPchShtOthersItem;
 					}
 				}
-				else if (!text6.Equals(""))
+				else if (!sqlUpdatePchShtOthersItem.Equals(""))
 				{
-					cmdText4 = JsonProcess.replaceStr(cmdText4, jOrder, null, "采购管理 其他明细更新");
-					debugLog.displayLog(cmdText4, "");
-					sqlCmd.CommandText = cmdText4;
+					sqlstrUpdatePchSht = JsonProcess.replaceStr(sqlstrUpdatePchSht, jOrder, null, "采购管理 其他明细更新");
+					debugLog.displayLog(sqlstrUpdatePchSht, "");
+					sqlCmd.CommandText = sqlstrUpdatePchSht;
 					try
 					{
 						sqlCmd.ExecuteNonQuery();
@@ -273,15 +273,15 @@ namespace StoreManager.PurchaseOrderProcess
 					catch (Exception ex)
 					{
 						debugLog.displayLog("更新采购其他明细表时出现异常", "");
-						debugLog.displayLog("异常发生在 订单号=" + num.ToString(), "");
+						debugLog.displayLog("异常发生在 订单号=" + orderId.ToString(), "");
 						throw ex;
 					}
-					cmdText3 = text6;
+					sqlstrPchShtOthersItem = sqlUpdatePchShtOthersItem;
 				}
-				num3++;
+				writeNum++;
 			}
-			cmdText = text;
-			return num3;
+			sqlstrPchSht = sqlPchSht;
+			return writeNum;
 		}
 
 		protected override JObject getUsingTable()

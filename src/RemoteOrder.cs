@@ -248,7 +248,7 @@ namespace StoreManager
                 debugLog.displayLog("一键入库失败:" + ex.Message, "[异常]");
                 SqlProcessor.uploadStoreErrorLog("一键入库失败:" + ex.Message, "proRemoteOrder");
                 debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(replyType, msgId, ex.Message,
-                    new Dictionary<string, object> { { "orderId", jOrder?["orderId"]?.ToString() } }, 4002));
+                    new Dictionary<string, object> { { "orderId", jOrder?["orderId"]?.ToString() } }, ResponseCode.CommonException));
             }
             finally
             {
@@ -297,7 +297,7 @@ namespace StoreManager
             string drugCode = drugObj?["drugCode"] == null ? "" : drugObj["drugCode"].ToString();
             debugLog.displayLog(message + " 药品编码:" + drugCode, isCreated ? "[成功]" : "[异常]");
             debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, message,
-                new Dictionary<string, object> { { "drugCode", drugCode } }, isCreated ? 4001 : 4002));
+                new Dictionary<string, object> { { "drugCode", drugCode } }, isCreated ? 4001 : ResponseCode.CommonException));
         }
 
         private static void proChangePrice(string msgId, JObject requstObj, Log debugLog)
@@ -310,12 +310,12 @@ namespace StoreManager
                     throw new Exception("socket收到的药品价格修改数据为空");
                 }
                 bool changed = ErpProcess.ChangePrice(msgId, ref requstObj, debugLog);
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(replyType, msgId, changed ? "药品价格修改成功" : "药品价格修改未成功", null, changed ? 4001 : 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(replyType, msgId, changed ? "药品价格修改成功" : "药品价格修改未成功", null, changed ? 4001 : ResponseCode.CommonException));
             }
             catch (Exception ex)
             {
                 SqlProcessor.uploadStoreErrorLog("药品价格修改出现异常:" + ex.Message, "proRemoteOrder");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(replyType, msgId, ex.Message, null, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(replyType, msgId, ex.Message, null, ResponseCode.CommonException));
             }
         }
     }

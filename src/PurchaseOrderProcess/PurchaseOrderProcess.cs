@@ -74,7 +74,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     { "drugCode", "" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", otherParams, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", otherParams, ResponseCode.CommonException));
                 
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return blret;
@@ -112,7 +112,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     { "drugCode", "" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logstr, otherParams, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logstr, otherParams, ResponseCode.CommonException));
 
                 SqlProcessor.uploadStoreErrorLog(logstr, "proRemoteOrder");
                 return blret;
@@ -134,7 +134,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         { "drugCode", "" }
                     };
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logstr2, otherParams, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logstr2, otherParams, ResponseCode.CommonException));
 
                     SqlProcessor.uploadStoreErrorLog(logstr2, "proRemoteOrder");
                     return blret;
@@ -163,7 +163,7 @@ namespace StoreManager.PurchaseOrderProcess
                         {
                             { "drugCode", "" }
                         };
-                        debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logstr2, otherParams, 4002));
+                        debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logstr2, otherParams, ResponseCode.CommonException));
 
                         SqlProcessor.uploadStoreErrorLog(logstr2, "proRemoteOrder");
                         return blret;
@@ -182,7 +182,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     { "drugCode", "" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logstr, otherParams, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logstr, otherParams, ResponseCode.CommonException));
 
                 SqlProcessor.uploadStoreErrorLog(logstr, "proRemoteOrder");
                 return blret;

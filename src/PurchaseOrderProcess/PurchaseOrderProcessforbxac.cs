@@ -79,7 +79,7 @@ namespace StoreManager.PurchaseOrderProcess
                                             msgId,    //string data,
                                              "socket收到的药品首营资料信息为空",    //string message, 
                                              readValue1,//value,
-                                             4002));//retcode
+                                             ResponseCode.CommonException));//retcode
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return ret;
             }
@@ -147,7 +147,7 @@ namespace StoreManager.PurchaseOrderProcess
                                             msgId,    //string data,
                                              errmsg,    //string message, 
                                              readValue1,//value,
-                                             4002));//retcode
+                                             ResponseCode.CommonException));//retcode
                 SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
                 return ret;
             }
@@ -169,7 +169,7 @@ namespace StoreManager.PurchaseOrderProcess
                                                 msgId,    //string data,
                                                  errmsg,    //string message, 
                                                  readValue1,//value,
-                                                 4002));
+                                                 ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
                     return ret;
                 }
@@ -193,7 +193,7 @@ namespace StoreManager.PurchaseOrderProcess
                                                 msgId,    //string data,
                                                  errmsg,    //string message, 
                                                  readValue1,//value,
-                                                 4002));
+                                                 ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
                     return ret;
                 }
@@ -214,7 +214,7 @@ namespace StoreManager.PurchaseOrderProcess
                                             msgId,    //string data,
                                              errmsg,    //string message, 
                                              readValue1,//value,
-                                             4002));
+                                             ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(errmsg, "proRemoteOrder");
                 return ret;
             }

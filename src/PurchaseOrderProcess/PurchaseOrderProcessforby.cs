@@ -55,7 +55,7 @@ namespace StoreManager.PurchaseOrderProcess
                 ret = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
                 Dictionary<string, object> temp = new Dictionary<string, object> { { "drugCode", "" } };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", temp, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", temp, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return ret;
             }
@@ -117,7 +117,7 @@ namespace StoreManager.PurchaseOrderProcess
                 string msg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(msg, "");
                 Dictionary<string, object> temp1 = new Dictionary<string, object> { { "drugCode", "" } };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, temp1, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, temp1, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return ret;
             }
@@ -132,7 +132,7 @@ namespace StoreManager.PurchaseOrderProcess
                     string msg = string.Format("新建首营获取的商品编码sql为空", new object[0]);
                     debugLog.displayLog(msg, "");
                     Dictionary<string, object> temp = new Dictionary<string, object> { { "drugCode", "" } };
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, temp, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, temp, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return ret;
                 }
@@ -152,7 +152,7 @@ namespace StoreManager.PurchaseOrderProcess
                     string msg = string.Format("新建首营获取的商品编码为空", new object[0]);
                     debugLog.displayLog(msg, "");
                     Dictionary<string, object> temp = new Dictionary<string, object> { { "drugCode", "" } };
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, temp, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, temp, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return ret;
                 }
@@ -165,7 +165,7 @@ namespace StoreManager.PurchaseOrderProcess
                 string msg = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(msg, "");
                 Dictionary<string, object> temp = new Dictionary<string, object> { { "drugCode", "" } };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, temp, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, temp, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return ret;
             }
@@ -210,7 +210,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 ret = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + ex.Message, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", temp, 4003));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", temp, 4003));
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + ex.Message, "proCreatDrugInfo");
                 return ret;
             }

@@ -31,7 +31,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     {"drugCode","" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空",data, ResponseCode.CommonException));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空",data, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return returnResult;
             }
@@ -70,7 +70,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     {"drugCode","" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, str,data, ResponseCode.CommonException));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, str,data, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(str, "proRemoteOrder");
                 return returnResult;
             }
@@ -87,7 +87,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     {"drugCode","" }
                 };
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, str, data, ResponseCode.CommonException));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, str, data, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(str, "proRemoteOrder");
                     return returnResult;
                 }
@@ -112,7 +112,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     {"drugCode","" }
                 };
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, str, data, ResponseCode.CommonException));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, str, data, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(str, "proRemoteOrder");
                     return returnResult;
                 }
@@ -128,7 +128,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     {"drugCode","" }
                 };
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, str, data, ResponseCode.CommonException));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, str, data, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(str, "proRemoteOrder");               
                 return returnResult;
             }

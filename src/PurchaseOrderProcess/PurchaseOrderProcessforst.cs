@@ -217,7 +217,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
                 Dictionary<string, object> dict = new Dictionary<string, object>();
                 dict["drugCode"] = "";               
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", dict, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", dict, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return _mark;
             }
@@ -286,7 +286,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(_strinfo, "");
                 Dictionary<string, object> dict = new Dictionary<string, object>();
                 dict["drugCode"] = "";                
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, _strinfo, dict, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, _strinfo, dict, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(_strinfo, "proRemoteOrder");
                 return _mark;
             }
@@ -302,7 +302,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(_strinfo, "");
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     dict["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, _strinfo, dict, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, _strinfo, dict, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(_strinfo, "proRemoteOrder");
                     return _mark;
                 }
@@ -325,7 +325,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(_strinfo, "");
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     dict["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, _strinfo, dict, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, _strinfo, dict, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(_strinfo, "proRemoteOrder");
                     return _mark;
                 }
@@ -343,7 +343,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(_strinfo, "");
                 Dictionary<string, object> dict = new Dictionary<string, object>();
                 dict["drugCode"] = "";               
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, _strinfo, dict, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, _strinfo, dict, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(_strinfo, "proRemoteOrder");
                 return _mark;
             }
@@ -378,7 +378,7 @@ namespace StoreManager.PurchaseOrderProcess
                 _mark = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "");
 
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", dict, 4003));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", dict, 4003));
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
             }
             return _mark;

@@ -298,7 +298,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(_strinfo, "");
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     dict["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, _strinfo, dict, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, _strinfo, dict, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(_strinfo, "proRemoteOrder");
                     return _mark;
                 }

@@ -35,9 +35,9 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 returnState = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", new Dictionary<string, object>()
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", new Dictionary<string, object>()
                      { {"drugCode",""}
-                     }, 4002));
+                     }, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return returnState;
             }
@@ -81,9 +81,9 @@ namespace StoreManager.PurchaseOrderProcess
                 returnState = false;
                 string errorMsg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(errorMsg, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorMsg, new Dictionary<string, object>()
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, errorMsg, new Dictionary<string, object>()
                      { {"drugCode",""}
-                     }, 4002));
+                     }, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return returnState;
             }
@@ -98,9 +98,9 @@ namespace StoreManager.PurchaseOrderProcess
                     returnState = false;
                     string errorMsg = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(errorMsg, "");
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorMsg, new Dictionary<string, object>()
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, errorMsg, new Dictionary<string, object>()
                      { { "drugCode","" }
-                     }, 4002));
+                     }, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return returnState;
                 }
@@ -120,9 +120,9 @@ namespace StoreManager.PurchaseOrderProcess
                     returnState = false;
                     string errorMsg = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(errorMsg, "");
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorMsg, new Dictionary<string, object>()
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, errorMsg, new Dictionary<string, object>()
                      { {"drugCode",""}
-                     }, 4002));
+                     }, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return returnState;
                 }
@@ -135,9 +135,9 @@ namespace StoreManager.PurchaseOrderProcess
                 returnState = false;
                 string errorMsg = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(errorMsg, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorMsg, new Dictionary<string, object>()
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, errorMsg, new Dictionary<string, object>()
                      { {"drugCode",""}
-                     }, 4002));
+                     }, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return returnState;
             }
@@ -190,7 +190,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 returnState = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + ex.Message, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", dicForDrugCodeBack, 4003));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", dicForDrugCodeBack, 4003));
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + ex.Message, "proCreatDrugInfo");
 
 

@@ -45,7 +45,7 @@ namespace StoreManager.PurchaseOrderProcess
                 drugCodeParams["drugCode"] = "";
 
                 //增加药品首营资料新增状态的回传流程,返回未获取到药品首营资料信息
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", drugCodeParams, 40002));//增加error code
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", drugCodeParams, 40002));//增加error code
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
 
                 return isCacheSuccess;
@@ -97,7 +97,7 @@ namespace StoreManager.PurchaseOrderProcess
                 Dictionary<String, Object> drugCodeParams = new Dictionary<string, object>();
                 drugCodeParams["drugCode"] = "";
 
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, drugCodeParams, 40002));//增加error code
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, drugCodeParams, 40002));//增加error code
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return isCacheSuccess;
             }
@@ -115,7 +115,7 @@ namespace StoreManager.PurchaseOrderProcess
                     Dictionary<String, Object> drugCodeParams = new Dictionary<string, object>();
                     drugCodeParams["drugCode"] = "";
 
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, drugCodeParams,40002));//增加error code
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, drugCodeParams,40002));//增加error code
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return isCacheSuccess;
                 }
@@ -136,7 +136,7 @@ namespace StoreManager.PurchaseOrderProcess
                     Dictionary<String, Object> drugCodeParams = new Dictionary<string, object>();
                     drugCodeParams["drugCode"] = "";
 
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, drugCodeParams,40002));//增加error code
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, drugCodeParams,40002));//增加error code
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return isCacheSuccess;
                 }
@@ -151,7 +151,7 @@ namespace StoreManager.PurchaseOrderProcess
                 //向服务器返回药品首营资料新增状态通知 isSuccess=false,message=",errorcode=40002，通知服务器药品新增超时"
                 Dictionary<String, Object> drugCodeParams = new Dictionary<string, object>();
                 drugCodeParams["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, msg, drugCodeParams,40002));//增加error code
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, msg, drugCodeParams,40002));//增加error code
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return isCacheSuccess;
             }
@@ -191,7 +191,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 result = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + ex1.Message, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", drugCodeBack, 40003));//增加error code
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", drugCodeBack, 40003));//增加error code
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + ex1.Message, "proCreatDrugInfo");
             }
             return result;

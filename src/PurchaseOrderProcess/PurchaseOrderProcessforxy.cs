@@ -87,7 +87,7 @@ namespace StoreManager.PurchaseOrderProcess
                 Dictionary<string, object> resualtData = new Dictionary<string, object>();
                 resualtData["drugCode"] = "";
 
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", resualtData, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", resualtData, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return resumeTrans;
             }
@@ -118,7 +118,7 @@ namespace StoreManager.PurchaseOrderProcess
                 Dictionary<string, object> resualtData = new Dictionary<string, object>();
                 resualtData["drugCode"] = "";
 
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logStr, resualtData, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logStr, resualtData, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(logStr, "proRemoteOrder");
                 return resumeTrans;
             }
@@ -134,7 +134,7 @@ namespace StoreManager.PurchaseOrderProcess
                     Dictionary<string, object> resualtData = new Dictionary<string, object>();
                     resualtData["drugCode"] = "";
 
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logStr2, resualtData, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logStr2, resualtData, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(logStr2, "proRemoteOrder");
                     return resumeTrans;
                 }
@@ -156,7 +156,7 @@ namespace StoreManager.PurchaseOrderProcess
                     Dictionary<string, object> resualtData = new Dictionary<string, object>();
                     resualtData["drugCode"] = "";
 
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logStr2, resualtData, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logStr2, resualtData, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(logStr2, "proRemoteOrder");
                     return resumeTrans;
                 }
@@ -171,7 +171,7 @@ namespace StoreManager.PurchaseOrderProcess
                 Dictionary<string, object> resualtData = new Dictionary<string, object>();
                 resualtData["drugCode"] = "";
 
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logStr2, resualtData, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logStr2, resualtData, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(logStr2, "proRemoteOrder");
                 return resumeTrans;
             }

@@ -43,7 +43,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
                 Dictionary<string, object> argument = new Dictionary<string, object>();
                 argument["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", argument, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", argument, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return runStaus;
             }
@@ -111,7 +111,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(logMess, "");
                 Dictionary<string, object> argument = new Dictionary<string, object>();
                 argument["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logMess, argument, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logMess, argument, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(logMess, "proRemoteOrder");
                 return runStaus;
             }
@@ -131,7 +131,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(logMess, "");
                     Dictionary<string, object> argument = new Dictionary<string, object>();
                     argument["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logMess, argument, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logMess, argument, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(logMess, "proRemoteOrder");
                     return runStaus;
                 }
@@ -152,7 +152,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(logMess, "");
                     Dictionary<string, object> argument = new Dictionary<string, object>();
                     argument["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logMess, argument, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logMess, argument, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(logMess, "proRemoteOrder");
                     return runStaus;
                 }
@@ -168,7 +168,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(logMess, "");
                 Dictionary<string, object> argument = new Dictionary<string, object>();
                 argument["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, logMess, argument, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, logMess, argument, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(logMess, "proRemoteOrder");
                 return runStaus;
             }
@@ -215,7 +215,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 runStaus = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + ex.Message, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", argument, 4003));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", argument, 4003));
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + ex.Message, "proCreatDrugInfo");
             }
             return runStaus;

@@ -30,7 +30,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
                 Dictionary<string, object> orderinfo = new Dictionary<string, object>();
                 orderinfo["drugCode"] =  "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", orderinfo, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "socket收到的药品首营资料信息为空", orderinfo, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return ret;
             }
@@ -63,7 +63,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(exceptionstr, "");
                 Dictionary<string, object> orderinfo = new Dictionary<string, object>();
                 orderinfo["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, exceptionstr, orderinfo, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, exceptionstr, orderinfo, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(exceptionstr, "proRemoteOrder");
                 return ret;
             }
@@ -81,7 +81,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(exceptionstr, "");
                     Dictionary<string, object> orderinfo = new Dictionary<string, object>();
                     orderinfo["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, exceptionstr, orderinfo, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, exceptionstr, orderinfo, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(exceptionstr, "proRemoteOrder");
                     return ret;
                 }
@@ -100,7 +100,7 @@ namespace StoreManager.PurchaseOrderProcess
                     debugLog.displayLog(exceptionstr, "");
                     Dictionary<string, object> orderinfo = new Dictionary<string, object>();
                     orderinfo["drugCode"] = "";
-                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, exceptionstr, orderinfo, 4002));
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, exceptionstr, orderinfo, ResponseCode.CommonException));
                     SqlProcessor.uploadStoreErrorLog(exceptionstr, "proRemoteOrder");
                     return ret;
                 }
@@ -114,7 +114,7 @@ namespace StoreManager.PurchaseOrderProcess
                 debugLog.displayLog(exceptionstr, "");
                 Dictionary<string, object> orderinfo = new Dictionary<string, object>();
                 orderinfo["drugCode"] = "";
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, exceptionstr, orderinfo, 4002));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, exceptionstr, orderinfo, ResponseCode.CommonException));
                 SqlProcessor.uploadStoreErrorLog(exceptionstr, "proRemoteOrder");
                 return ret;
             }
@@ -156,7 +156,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 ret = false;
                 debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + ex.Message, "");
-                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", orderinfo, 4003));
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson((int)EnumClass.UploadCommandId.rev_YWBACK_AppendDrugInfoResult, msgId, "创建药品首营资料失败", orderinfo, 4003));
                 SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + ex.Message, "proCreatDrugInfo");
             }
             return ret;

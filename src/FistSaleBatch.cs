@@ -40,10 +40,10 @@ namespace StoreManager
                 MessageBox.Show("未配置批量新建首营查重语句");
                 return;
             }
-            OpenFileDialog saveFileDialog1 = new OpenFileDialog();
-              if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+              if (openFileDialog.ShowDialog() == DialogResult.OK)
               {
-                filePath = @saveFileDialog1.FileName;
+                filePath = openFileDialog.FileName;
                 messageTipBox = new MessageTipBox("正在新建首营中...请稍等");
                 CreateBatchProcess = new Thread(ExcelOp);
                 CreateBatchProcess.Start();
@@ -122,7 +122,7 @@ namespace StoreManager
                                 tmp = "";
                             }
                             else {
-                                tmp = ((string)worksheet.Cells[r, c].Value2.ToString()).Trim();
+                                tmp = worksheet.Cells[r, c].Value2.ToString().Trim();
                             }
                             
                             //保存累次列名

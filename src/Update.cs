@@ -31,13 +31,13 @@ namespace StoreManager
                 {
                     if(Global.getNewMain() != null && Global.getNewMain().DebugLog != null)
                      Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(测试服)上拉取下载", "");
-                    downLoadUrl = "http://downloads.example/package/dian/test-update/update-zdyV1.exe";
+                    downLoadUrl = "https://downloads.example/package/dian/test-update/update-zdyV1.exe";
                 }
                 else
                 {
                     if(Global.getNewMain() != null && Global.getNewMain().DebugLog != null)
                         Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(正式服)上拉取下载", "");
-                    downLoadUrl = "http://downloads.example/package/dian/prod-update/update-zdyV1.exe";
+                    downLoadUrl = "https://downloads.example/package/dian/prod-update/update-zdyV1.exe";
                 }
                 HttpDownload(downLoadUrl, updateExe);
             }
